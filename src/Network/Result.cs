@@ -1,0 +1,8 @@
+namespace Syranex.Sdk.Network
+{
+    class Result
+    {
+        public string Value;
+        public bool Succeed;
+    }
+}
