@@ -35,7 +35,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
 
         protected AManager() { }
 
-        internal void Save<U>(U item, bool updateexisting) where U : ADbObject
+        internal void Save<U>(U item, bool updateexisting = true) where U : ADbObject
         {
             DataContext.Instance.Save<U>(item, updateexisting);
         }

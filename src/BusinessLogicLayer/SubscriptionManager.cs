@@ -7,7 +7,6 @@ using Syranex.Sdk.Util;
 
 using UnityEngine;
 using Syranex.Core.JsonTools;
-using Syranex.Core.DomainLayer;
 
 namespace Syranex.Sdk.BusinessLogicLayer
 {

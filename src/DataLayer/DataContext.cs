@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Sqo;
 using Syranex.Core.Entities;
-using Syranex.Core.Entities.Enums;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Syranex.Sdk.Util;
@@ -56,7 +55,7 @@ namespace Syranex.Sdk.DataLayer
             return true;
         }
 
-        internal void SaveBatch<T>(IEnumerable<T> items, bool updateexisting) where T : ADbObject
+        internal void SaveBatch<T>(IEnumerable<T> items, bool updateexisting = true) where T : ADbObject
         {
 
             foreach (var item in items)
@@ -83,7 +82,7 @@ namespace Syranex.Sdk.DataLayer
 
         }
 
-        internal void Save<T>(T item, bool updateexisting) where T : ADbObject
+        internal void Save<T>(T item, bool updateexisting = true) where T : ADbObject
         {
             try
             {
@@ -105,7 +104,7 @@ namespace Syranex.Sdk.DataLayer
             }
         }
 
-        internal List<T> Get<T>(System.Linq.Expressions.Expression<Func<T, bool>> predicate, int skip, int? count = null)
+        internal List<T> Get<T>(System.Linq.Expressions.Expression<Func<T, bool>> predicate = null, int skip = 0, int? count = null)
         {
             var items = new List<T>();
             if (predicate == null)

@@ -1,13 +1,12 @@
-using Siaqodb;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Syranex.Sdk.Util;
 using Syranex.Core.Entities.Questions;
-using Syranex.Core.Subject;
+using static Syranex.Core.Subject;
 using Syranex.Sdk.BusinessLogicLayer;
-using Syranex.Core.Gender;
+using static Syranex.Core.Gender;
 using Syranex.Core.JsonTools;
 using Syranex.Core.Entities;
 using Syranex.Sdk.Network;

@@ -12,7 +12,7 @@ namespace Syranex.Sdk.Interface
 {
     using Syranex.Core.Entities;
     using Syranex.Core.Entities.Questions;
-    using Syranex.Core.Subject;
+    using static Syranex.Core.Subject;
     using Syranex.Core.TutorialIds;
 
     public class QuestionInterface : MonoInterface<QuestionInterface>

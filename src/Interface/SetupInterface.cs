@@ -1,6 +1,6 @@
 using Syranex.Core;
 using Syranex.Core.JsonTools;
-using Syranex.Core.Subject;
+using static Syranex.Core.Subject;
 using Syranex.Sdk.BusinessLogicLayer;
 using Syranex.Sdk.Util;
 using System;
@@ -144,7 +144,7 @@ namespace Syranex.Sdk.Interface
             {
                 SyranexLog.write(rawresult.error, SyranexLogType.Warning);
 
-                Hashtable dto = JsonTools.Json.JsonDecode(rawresult.text) as Hashtable;
+                Hashtable dto = Json.JsonDecode(rawresult.text) as Hashtable;
                 SyranexLog.write("Calling the download with null bundle", SyranexLogType.Debug);
                 // The caller always gets the finished callback with a null bundle on failure, and
                 // it comes before OnError, so a handler for the finished event must accept null.
@@ -227,7 +227,7 @@ namespace Syranex.Sdk.Interface
             {
                 SyranexLog.write(rawresult.error, SyranexLogType.Warning);
 
-                Hashtable dto = JsonTools.Json.JsonDecode(rawresult.text) as Hashtable;
+                Hashtable dto = Json.JsonDecode(rawresult.text) as Hashtable;
                 // When the body carries no usable message, OnError fires only if the connection
                 // still checks as up, so a failure caused by a lost connection ends with no
                 // callback at all.
@@ -267,7 +267,7 @@ namespace Syranex.Sdk.Interface
             }
             //      last save time not needed, just save session rule
 
-            Hashtable response = (JsonTools.Json.JsonDecode(rawresult.text) as Hashtable);
+            Hashtable response = (Json.JsonDecode(rawresult.text) as Hashtable);
 
             // The response is cast but never null-checked, and these three lookups use the
             // indexer, so a body that does not decode to an object throws here before anything is

@@ -5,7 +5,6 @@ using Syranex.Sdk.BusinessLogicLayer;
 using Syranex.Sdk.Util;
 using System;
 using System.Collections.Generic;
-using Syranex.Core.Util;
 using Syranex.Core.JsonTools;
 
 namespace Syranex.Sdk.Interface

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using Syranex.Sdk.BusinessLogicLayer;
-using Syranex.Sdk.DataSourceLayer;
 using Syranex.Sdk.Util;
 using Syranex.Core.Entities;
 using UnityEngine;

@@ -4,7 +4,7 @@ namespace Syranex.Sdk.Util
 {
     public static class DateExtension
     {
-        public static double ToUnixTimestamp(DateTime dateTime)
+        public static double ToUnixTimestamp(this DateTime dateTime)
         {
             var timeSpan = (dateTime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
             return timeSpan.TotalSeconds;

@@ -1,0 +1,8 @@
+namespace Syranex.Core.Entities.DTO
+{
+    public class ResetPasswordDTO
+    {
+        public string email { get; set; }
+        public string language { get; set; }
+    }
+}
