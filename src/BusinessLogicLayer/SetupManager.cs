@@ -146,15 +146,13 @@ namespace Syranex.Sdk.BusinessLogicLayer
               //check if subtopic name is assigned
               if (subtopicnames != null && subtopicnames.ContainsKey(subtopic.subtopic.englishName))
               {
-                // This log indexes by localisedName while the check and assignment use
-                // englishName, so the log line does not always show the value that is assigned.
-                SyranexLog.write(subtopicnames[subtopic.subtopic.localisedName].ToString(), SyranexLogType.Verbose);
+                SyranexLog.write(subtopicnames[subtopic.subtopic.englishName].ToString(), SyranexLogType.Verbose);
                 subtopic.subtopic.localisedName = subtopicnames[subtopic.subtopic.englishName].ToString();
               }
 
               if (subtopicnames != null && subtopicnames.ContainsKey(subtopic.operation.englishName))
               {
-                SyranexLog.write(subtopicnames[subtopic.operation.localisedName].ToString(), SyranexLogType.Verbose);
+                SyranexLog.write(subtopicnames[subtopic.operation.englishName].ToString(), SyranexLogType.Verbose);
                 subtopic.operation.localisedName = subtopicnames[subtopic.operation.englishName].ToString();
               }
 

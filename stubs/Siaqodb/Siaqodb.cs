@@ -80,10 +80,19 @@ namespace Sqo
             }
         }
 
+        // A type without that member loses the stored objects equal to obj in every member.
         public int DeleteObjectBy(string fieldName, object obj)
         {
             Store store = Open();
             Type type = obj.GetType();
+            if (type.GetMember(fieldName, BindingFlags.Public | BindingFlags.Instance).Length == 0)
+            {
+                string json = JsonSerializer.Serialize(obj, type, CopyOptions);
+                lock (store)
+                {
+                    return ListOf(store, type).RemoveAll(x => JsonSerializer.Serialize(x, type, CopyOptions) == json);
+                }
+            }
             MemberInfo member = FindMember(type, fieldName);
             object key = GetValue(member, obj);
             lock (store)
