@@ -59,6 +59,19 @@ namespace Syranex.Sdk.Tests
         }
 
         [Fact]
+        public void RegisterNewUserReportsAMalformedReplyAndNoConnection()
+        {
+            Syranex.Sdk.Network.Backend.SyranexBackendAddress = "http://localhost:8080/icon.png?action=";
+            Register(NewEmail());
+            Assert.Equal(new[] { "RegisterUser, response error." }, Errors);
+
+            Application.internetReachability = NetworkReachability.NotReachable;
+            Register(NewEmail());
+            Assert.Equal(new[] { "Please check your internet connection." }, Infos);
+            Assert.False(Users.HasUser());
+        }
+
+        [Fact]
         public void LoginStoresTheUserPlayersAndSubtopics()
         {
             string email = NewEmail();
