@@ -58,8 +58,8 @@ namespace Syranex.Sdk.BusinessLogicLayer
             }
 
             int total;
-            Subtopic tutorial = subtopics.FirstOrDefault(x => x.tutorial && x.level == subtopic.level && GetSubtopicUnansweredQuestionCount(x, player.id, out total) > 0);
-            if (showTutorial && tutorial != null)
+            Subtopic tutorial = showTutorial ? subtopics.FirstOrDefault(x => x.tutorial && x.level == subtopic.level && GetSubtopicUnansweredQuestionCount(x, player.id, out total) > 0) : null;
+            if (tutorial != null)
             {
                 subtopic = tutorial;
                 PlayerPrefs.SetString("syranex_tutorialSubtopicId", tutorial.id);
