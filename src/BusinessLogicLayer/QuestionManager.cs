@@ -89,7 +89,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
 
                 foreach (QuestionDTO seen in questions)
                 {
-                    seen.GetPlayerIds.Remove(player.id);
+                    seen.GetPlayerIds.RemoveAll(x => x == player.id);
                 }
                 DataContext.Instance.SaveBatch(questions);
                 question = questions[0];
