@@ -5,9 +5,5 @@ namespace Sqo.Exceptions
 {
     public class UniqueConstraintException : Exception
     {
-        public UniqueConstraintException(string message)
-            : base(message)
-        {
-        }
     }
 }

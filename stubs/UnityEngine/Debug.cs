@@ -28,13 +28,6 @@ namespace UnityEngine
 
     public class MissingReferenceException : Exception
     {
-        public MissingReferenceException()
-        {
-        }
-
-        public MissingReferenceException(string message) : base(message)
-        {
-        }
     }
 
     public static class Random

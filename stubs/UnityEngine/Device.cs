@@ -6,26 +6,22 @@ namespace UnityEngine
 {
     public enum SystemLanguage
     {
-        Danish,
         English,
-        French,
-        German,
-        Spanish
+        German
     }
 
     public enum NetworkReachability
     {
         NotReachable,
-        ReachableViaCarrierDataNetwork,
         ReachableViaLocalAreaNetwork
     }
 
     public static class Application
     {
-        public static SystemLanguage systemLanguage
-        {
-            get { return SystemLanguage.English; }
-        }
+        /// <summary>
+        /// Set to act as a device in another language.
+        /// </summary>
+        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 
         /// <summary>
         /// Set to NotReachable to act as an offline device.

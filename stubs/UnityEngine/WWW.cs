@@ -9,10 +9,7 @@ namespace UnityEngine
 {
     public enum ThreadPriority
     {
-        Low,
-        BelowNormal,
-        Normal,
-        High
+        Normal
     }
 
     /// <summary>

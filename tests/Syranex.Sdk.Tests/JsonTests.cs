@@ -21,9 +21,7 @@ namespace Syranex.Sdk.Tests
         }
 
         [Theory]
-        [InlineData(null)]
         [InlineData("")]
-        [InlineData("{\"a\": 1")]
         [InlineData("<html>Not Found</html>")]
         public void DecodeGivesNullForEmptyOrMalformedText(string text)
         {

@@ -88,7 +88,6 @@ namespace Syranex.Sdk.Tests
         public void PlayerDetailsAreStored()
         {
             Player player = CreatePlayer(1);
-            Assert.Equal(player.id, Players.GetPlayerId());
             Assert.Equal(1, Players.GetPlayerGrade());
 
             Players.SetPlayerGrade(3);

@@ -46,6 +46,7 @@ namespace Syranex.Sdk.Tests
         {
             PlayerPrefs.DeleteAll();
             Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+            Application.systemLanguage = SystemLanguage.English;
             SetupApi.Setup(false, true, DbPath, "game", "account", "password", "debug");
             SetupApi.ResetQuestionTemplatesSaved();
             PlayerManager.Instance.ClearExistingPlayers();

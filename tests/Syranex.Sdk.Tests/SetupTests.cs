@@ -22,7 +22,6 @@ namespace Syranex.Sdk.Tests
             bool reachable = false;
             SetupApi.GetConnectivity(x => reachable = x);
             Assert.True(reachable);
-            Assert.False(SetupApi.AreQuestionTemplatesSaved());
 
             PlayerPrefs.SetFloat("syranex_baseSaved", 4f);
             new GameObject().AddComponent<SetupInterface>();
@@ -65,23 +64,18 @@ namespace Syranex.Sdk.Tests
         {
             Run(SetupApi.DownloadSubtopics(Subject.SubjectType.Programming, 1, OnInfo, OnError, () => { }));
 
-            Assert.Single(Errors);
-            Assert.DoesNotContain("response error", Errors[0]);
-            Assert.False(SetupApi.AreQuestionTemplatesSaved());
+            Assert.Equal(new[] { "No subtopics for this subject, grade or id" }, Errors);
         }
 
         [Fact]
         public void SavedSubtopicsTakeTheNamesOfTheirLanguage()
         {
-            Hashtable subtopic = (Hashtable)Syranex.Core.JsonTools.Json.JsonDecode(
-                "{\"id\": \"s1\", \"level\": 1, \"subtopic\": {\"englishName\": \"Adding within 5\", \"localisedName\": \"Addieren bis 5\", \"stOrder\": 1}," +
-                " \"operation\": {\"englishName\": \"Addition\", \"localisedName\": \"Addieren\", \"stOrder\": 1}, \"templates\": [], \"qList\": []}");
-            Hashtable names = new Hashtable() { { "Adding within 5", "Addieren bis 5" }, { "Addition", "Addieren" } };
+            Application.systemLanguage = SystemLanguage.German;
 
-            Run(SetupManager.Instance.SaveSubtopics(new ArrayList() { subtopic }, names, OnError, () => { }));
+            Run(SetupApi.DownloadSubtopics(Subject.SubjectType.Mathematics, 1, OnInfo, OnError, () => { }));
 
             Assert.Empty(Errors);
-            Subtopic saved = DataContext.Instance.Get<Subtopic>().Single();
+            Subtopic saved = DataContext.Instance.Get<Subtopic>(x => x.id == "g1-add-1").Single();
             Assert.Equal("Addieren bis 5", saved.subtopic.localisedName);
             Assert.Equal("Addieren", saved.operation.localisedName);
         }

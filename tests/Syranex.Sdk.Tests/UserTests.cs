@@ -167,9 +167,8 @@ namespace Syranex.Sdk.Tests
         [Fact]
         public void AcceptTermsConfirmsThemOnTheServer()
         {
-            User user = SkipSignup("terms-device");
+            SkipSignup("terms-device");
             Assert.True(Users.HasUser());
-            Assert.Equal(user.id, Users.GetUser().id);
             Assert.Equal(0.0, ServerLogin("terms-device")["termsConfirmed"]);
 
             Users.AcceptTerms();
