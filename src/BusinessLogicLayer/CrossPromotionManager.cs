@@ -36,7 +36,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
             hash.Add("game", game);
             hash.Add("platform", platform);
             hash.Add("userId", userID);
-            hash.Add("language", "en");
+            hash.Add("language", language);
             hash.Add("ruleId", ruleId);
             hash.Add("day", day);
             // Hashtable.Add throws on a repeated key, so each key is added once.

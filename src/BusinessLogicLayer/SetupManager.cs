@@ -254,7 +254,6 @@ namespace Syranex.Sdk.BusinessLogicLayer
           // A status of 0 ends the polling loop without marking the database as saved.
           saveStatus = 0f;
           SyranexLog.write(string.Format("{0} {1} {2}", x.Message, x.InnerException, x.StackTrace), SyranexLogType.Debug);
-          OnError("Error saving subtopics", subtopicnames);
         }
       });
 
@@ -270,6 +269,12 @@ namespace Syranex.Sdk.BusinessLogicLayer
           PlayerPrefs.SetFloat("syranex_baseSaved", saveStatus);
         }
         yield return new WaitForSeconds(0.1f);
+      }
+
+      // A failed save is reported here, on the caller's thread.
+      if (saveStatus == 0f)
+      {
+        OnError("Error saving subtopics", subtopicnames);
       }
 
 
@@ -298,6 +303,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
       DataContext.Instance.RemoveAllType<QuestionDTO>();
       DataContext.Instance.RemoveAllType<Subtopic>();
       DataContext.Instance.RemoveAllType<SubtopicName>();
+      DataContext.Instance.RemoveAllType<Template>();
       DataContext.Instance.RemoveAllType<SubtopicStatistic>();
       DataContext.Instance.RemoveAllType<SubtopicSummary>();
       DataContext.Instance.RemoveAllType<Summary>();

@@ -120,9 +120,8 @@ namespace Syranex.Sdk.BusinessLogicLayer
 			{
 				SENDING_STATS_COUNT--;
 				SyranexLog.write(e.Message + " " + e.StackTrace, SyranexLogType.Debug);
+				yield break;
 			}
-			// If the request threw, www is null here and the next block throws again; its catch
-			// decrements the counter a second time.
 			yield return www;
 
 			try
@@ -253,7 +252,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
 										//When saveSyranexStats==0 we have a new player with new stats.
 										if(saveSyranexStats == 1)
 										{
-											var oldSummaries = DataContext.Instance.Get<Summary>(x => x.Grade==grade);
+											var oldSummaries = DataContext.Instance.Get<Summary>(x => x.Grade==grade && x.PlayerId == player.id);
 											foreach (var oldSummary in oldSummaries)
 											{
 											    DataContext.Instance.RemoveObject(oldSummary);	
@@ -275,7 +274,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
 										if (saveSyranexStats == 1)
 										{
 											var oldSubDTO = DataContext.Instance
-												.Get<SubtopicStatistic>(x => x.Grade == grade).ToList();
+												.Get<SubtopicStatistic>(x => x.Grade == grade && x.PlayerId == player.id).ToList();
 											foreach (var oldSub in oldSubDTO)
 											{
 												DataContext.Instance.RemoveObject(oldSub);
@@ -491,9 +490,10 @@ namespace Syranex.Sdk.BusinessLogicLayer
 						{
 							allAllLesserLevels[k].GetPlayerIds = new List<string>();
 						}
-						// Unlike the current level below, lesser levels do not check for an
-						// existing id, so the player id can be added twice.
-						allAllLesserLevels[k].GetPlayerIds.Add(player.id);
+						if (!allAllLesserLevels[k].GetPlayerIds.Contains(player.id))
+						{
+							allAllLesserLevels[k].GetPlayerIds.Add(player.id);
+						}
 					}
 					modifiedQuestions.AddRange(allAllLesserLevels);
 				}
@@ -555,7 +555,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
 				// questions for the player; if every level is answered, the list is empty.
 				for (int i = 1; i <= allLevelsForThisGrade; i++)
 				{
-					var levelQuestion = Syranex.Sdk.DataLayer.DataContext.Instance.Get<Syranex.Core.Entities.Questions.Subtopic>().FirstOrDefault(x => x.level == i && x.tutorial == false);
+					var levelQuestion = Syranex.Sdk.DataLayer.DataContext.Instance.Get<Syranex.Core.Entities.Questions.Subtopic>().FirstOrDefault(x => x.level == i && x.tutorial == false && x.operation.englishName == operation);
 					int countComp = 0;
 					if (levelQuestion != null && AManager<QuestionManager>.Instance.GetSubtopicUnansweredQuestionCount(levelQuestion, player.id, out countComp) > 0)
 					{

@@ -229,8 +229,7 @@ namespace Syranex.Sdk.Interface
 
                 Hashtable dto = Json.JsonDecode(rawresult.text) as Hashtable;
                 // When the body carries no usable message, OnError fires only if the connection
-                // still checks as up, so a failure caused by a lost connection ends with no
-                // callback at all.
+                // still checks as up; a lost connection is reported through OnInfo.
                 if (dto == null || !dto.ContainsKey("message") || string.IsNullOrEmpty(dto["message"].ToString()))
                 {
                     if (CheckConnection())
@@ -241,6 +240,10 @@ namespace Syranex.Sdk.Interface
                             {"www.text", rawresult.text != null ? rawresult.text.Replace('"', '\'') : "rawresult.text is null"},
                             {"www.error", rawresult.error != null ? rawresult.error.Replace('"', '\'') : "rearesult.error is null"}
                         });
+                    }
+                    else
+                    {
+                        OnInfo("Please check your internet connection.");
                     }
                 }
                 else
@@ -344,8 +347,6 @@ namespace Syranex.Sdk.Interface
         {
             if (string.IsNullOrEmpty(gameId))
             {
-                // Here onError is null-checked, but the no-connection path below calls it without
-                // a check, so a null onError throws when offline.
                 if (onError != null)
                 {
                     onError("Game id cannot be null");
@@ -356,7 +357,10 @@ namespace Syranex.Sdk.Interface
 
             if (!CheckConnection())
             {
-                onError("Please check your internet connection.");
+                if (onError != null)
+                {
+                    onError("Please check your internet connection.");
+                }
                 yield break;
             }
 
@@ -364,11 +368,13 @@ namespace Syranex.Sdk.Interface
             // hold till it's done:
             yield return rawresult;
 
-            // On a request error neither callback nor onError is called, so the caller gets no
-            // result at all.
             if (string.IsNullOrEmpty(rawresult.error))
             {
                 callback(rawresult.text);
+            }
+            else if (onError != null)
+            {
+                onError(rawresult.error);
             }
         }
 
@@ -404,10 +410,14 @@ namespace Syranex.Sdk.Interface
             WWW rawresult = SetupManager.Instance.DeviceEmail(deviceId);
 
             yield return rawresult;
-            // On error the callback is never invoked, so a caller waiting on it gets nothing back.
+            // On error the callback gets null.
             if (string.IsNullOrEmpty(rawresult.error))
             {
                 callback(rawresult.text);
+            }
+            else
+            {
+                callback(null);
             }
         }
 

@@ -298,9 +298,9 @@ namespace Syranex.Sdk.Interface
 						UserManager.Instance.Save<Player>(player, true);
 					}
 
-					// This overwrites any termsConfirmed value stored above, so after any
-					// successful login the terms count as accepted.
-					PlayerPrefs.SetInt("syranex_termsAccepted", 1);
+					// Without a termsConfirmed value from the server, the terms count as accepted.
+					if (!result.ContainsKey("termsConfirmed"))
+						PlayerPrefs.SetInt("syranex_termsAccepted", 1);
 					PlayerPrefs.SetString("syranex_userId", userId);
 					//store first Player Id
 					if (players.Count == 0) {

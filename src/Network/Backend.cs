@@ -91,6 +91,7 @@ namespace Syranex.Sdk.Network
                 string reader1 = ex.Response != null
                     ? new StreamReader(ex.Response.GetResponseStream()).ReadToEnd()
                     : ex.Message;
+                ex.Response?.Close();
                 result.Succeed = false;
                 result.Value = reader1;
             }

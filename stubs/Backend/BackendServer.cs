@@ -161,7 +161,7 @@ namespace Backend.Stub
                 case "stats": return SaveStats(body);
                 case "stats/getstat": return GetStat(body);
                 case "settings/get":
-                    return Json(200, Map("sessionSettings", settings["sessionRule"], "crosspromotionSettings", settings["crosspromotionSettings"], "urls", settings["urls"]));
+                    return Json(200, Map("sessionSettings", settings["sessionRule"], "crosspromotionSettings", InLanguage(settings["crosspromotionSettings"], Text(body, "language")), "urls", settings["urls"]));
                 case "settings/getAssetsBundle": return AssetBundle(body);
                 case "settings/userflows": return Screens(query, "flows", settings["userFlows"]);
                 case "settings/apphomescreens": return Screens(query, "screens", settings["homeScreens"]);
@@ -462,6 +462,12 @@ namespace Backend.Stub
                 return localised;
             }
             return englishName;
+        }
+
+        // The entry of the two-letter language; English for an unknown language.
+        private static JsonElement InLanguage(JsonElement byLanguage, string language)
+        {
+            return byLanguage.TryGetProperty(language ?? "", out JsonElement entry) ? entry : byLanguage.GetProperty("en");
         }
 
         private static UserRecord FindByEmail(string email)

@@ -20,13 +20,14 @@ namespace Syranex.Sdk.Tests
 
             Run(crossPromotion.GetCrossPromotionGames("my-game"));
             Run(crossPromotion.GetCrossPromotionGameImage(games[0].IconLink, icon));
-            Run(crossPromotion.GetCrossPromotionSettings("game", "ios", "user", "en", "rule-daily-30", "1"));
+            Run(crossPromotion.GetCrossPromotionSettings("game", "ios", "user", "de", "rule-daily-30", "1"));
 
             Assert.Equal(2, games.Count);
             Assert.EndsWith("my-game", games[0].Link);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, icon.bytes[0..4]);
             Assert.NotNull(settings);
             Assert.Equal(3, PlayerPrefs.GetInt("crossPromotionSessionInterval"));
+            Assert.Equal("https://store.example/de/app?from=", PlayerPrefs.GetString("crossPromotionLink"));
         }
     }
 }

@@ -35,6 +35,7 @@ namespace Syranex.Sdk.Tests
         public void DownloadSubtopicsStoresTheGradesSubtopicsTemplatesAndQuestions()
         {
             bool finished = false;
+            DataContext.Instance.Save(new Template() { id = "tpl-old" });
             Run(SetupApi.DownloadSubtopics(Subject.SubjectType.Mathematics, 2, OnInfo, OnError, () => finished = true));
 
             Assert.True(finished);
@@ -43,6 +44,7 @@ namespace Syranex.Sdk.Tests
             Assert.Empty(DataContext.Instance.Get<Subtopic>(x => x.id.StartsWith("g1-")));
             Assert.Equal(15, DataContext.Instance.Get<Syranex.Core.Entities.DTO.QuestionDTO>().Count);
             Assert.NotNull(DataContext.Instance.Get<Template>(x => x.id == "tpl-add").FirstOrDefault());
+            Assert.Empty(DataContext.Instance.Get<Template>(x => x.id == "tpl-old"));
             Assert.Empty(Errors);
         }
 
@@ -65,6 +67,10 @@ namespace Syranex.Sdk.Tests
             Run(SetupApi.DownloadSubtopics(Subject.SubjectType.Programming, 1, OnInfo, OnError, () => { }));
 
             Assert.Equal(new[] { "No subtopics for this subject, grade or id" }, Errors);
+
+            int errorThread = 0;
+            Run(SetupManager.Instance.SaveSubtopics(new ArrayList { "no subtopic" }, null, (message, table) => errorThread = Environment.CurrentManagedThreadId, () => { }));
+            Assert.Equal(Environment.CurrentManagedThreadId, errorThread);
         }
 
         [Fact]
@@ -122,6 +128,10 @@ namespace Syranex.Sdk.Tests
             string email = null;
             SetupApi.GetDeviceEmail("device-email-test", x => email = x);
             Assert.Contains("device@example.com", email);
+
+            Syranex.Sdk.Network.Backend.SyranexBackendAddress = "http://localhost:8080/missing";
+            SetupApi.GetScreenData("game-8", true, x => screens = x, x => Errors.Add(x));
+            Assert.Equal(new[] { "404 Not Found" }, Errors);
         }
 
         [Fact]

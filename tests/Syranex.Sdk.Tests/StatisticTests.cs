@@ -35,9 +35,11 @@ namespace Syranex.Sdk.Tests
             AnswerCorrectly(1);
             Run(Statistics.DownloadSubtopicStatistic(player));
             AnswerCorrectly(1);
+            DataContext.Instance.Save(new Summary() { id = "other", PlayerId = "other-player", Grade = 1 });
 
             Run(Statistics.DownloadSubtopicStatistic(player));
 
+            Assert.Equal("other", Statistics.GetSummary("other-player", 1).id);
             Summary summary = Statistics.GetSummary(player.id, 1);
             Assert.Equal(2, summary.QuestionsAnswered);
             Assert.Equal(100.0, summary.CorrectPercent);
@@ -122,6 +124,10 @@ namespace Syranex.Sdk.Tests
             LevelRange unlocked = Statistics.GetHigherGradeLevels(2, "Addition", true, player).Single();
             Assert.Equal(2, unlocked.FromLevel);
             Assert.Equal(2, unlocked.ToLevel);
+            List<QuestionDTO> answered = DataContext.Instance.Get<QuestionDTO>(x => x.subtopicId == "g2-add-1");
+            answered.ForEach(x => x.GetPlayerIds = new List<string>() { player.id });
+            DataContext.Instance.SaveBatch(answered);
+            Assert.Equal(2, Statistics.GetHigherGradeLevels(2, "Subtraction", true, player).Single().FromLevel);
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace Syranex.Sdk.Tests
         public void LoginStoresTheUserPlayersAndSubtopics()
         {
             string email = NewEmail();
-            Register(email);
+            Register(email, termsConfirmed: false);
             Run(Players.RegisterPlayer(false, true, false, "Max", 2, 0, "device", "", Subject.SubjectType.Mathematics, OnInfo, OnError, () => { }, () => { }));
             string playerId = Players.GetPlayerId();
             PlayerManager.Instance.ClearExistingPlayers();
@@ -89,6 +89,7 @@ namespace Syranex.Sdk.Tests
             Assert.Equal("Max", Players.GetPlayerName());
             Assert.True(SetupApi.AreQuestionTemplatesSaved());
             Assert.Equal(email, Users.GetUser().Email);
+            Assert.Equal(0, PlayerPrefs.GetInt("syranex_termsAccepted"));
             Assert.Empty(Errors);
         }
 
