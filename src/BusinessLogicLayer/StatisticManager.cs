@@ -151,8 +151,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
 
 					// The reply is expected to be a JSON array of subtopics; anything else makes
 					// subArr null and the loop throws into the catch below.
-					var tmp = Json.JsonDecode(www.text);
-					ArrayList subArr = tmp as ArrayList;//this is the result
+					ArrayList subArr = Json.JsonDecode(www.text) as ArrayList;//this is the result
 					SyranexLog.write(www.text, SyranexLogType.Debug);
 					List<SubtopicDTO> ansList = new List<SubtopicDTO>();
 					foreach (var a in subArr)
@@ -263,8 +262,8 @@ namespace Syranex.Sdk.BusinessLogicLayer
 										{
 											Grade = sum.Grade,
 											QuestionsAnswered = sum.AnswersCount,
-											CorrectPercent = (double)sum.CorrectAnswersPercent,
-											FirstAttemptPercent = (double)sum.FirstAttemptPercent,
+											CorrectPercent = sum.CorrectAnswersPercent,
+											FirstAttemptPercent = sum.FirstAttemptPercent,
 											PlayerId = player.id,
 											id = Guid.NewGuid().ToString(),
 											Weekly = summaryDTO.Weekly == null ? null : summaryDTO.Weekly.ToArray(),
@@ -273,9 +272,9 @@ namespace Syranex.Sdk.BusinessLogicLayer
 										};
 										if (saveSyranexStats == 1)
 										{
-											var oldSubDTO = DataContext.Instance
+											var oldSubtopicStats = DataContext.Instance
 												.Get<SubtopicStatistic>(x => x.Grade == grade && x.PlayerId == player.id).ToList();
-											foreach (var oldSub in oldSubDTO)
+											foreach (var oldSub in oldSubtopicStats)
 											{
 												DataContext.Instance.RemoveObject(oldSub);
 											}
@@ -337,15 +336,15 @@ namespace Syranex.Sdk.BusinessLogicLayer
 
 				// GetSummary never returns null; with no stored row it returns an empty Summary,
 				// whose Operations may be null.
-				var grs = GetSummary(pid, grade);
-				if (grs != null)
+				var summary = GetSummary(pid, grade);
+				if (summary != null)
 				{
 					for (int i = 0; i < topics.Count; i++)
 					{
 						var topicName = topics[i].EnglishName;
-						if (grs.Operations != null)
+						if (summary.Operations != null)
 						{
-							var operation = grs.Operations.FirstOrDefault(x => x.EnglishName == topicName);
+							var operation = summary.Operations.FirstOrDefault(x => x.EnglishName == topicName);
 							if (operation != null)
 							{
 								var levelCount = operation.TotalLevelsCount;
@@ -379,34 +378,34 @@ namespace Syranex.Sdk.BusinessLogicLayer
 		public List<Syranex.Core.Level> GetLevels(string operationname, Player player, bool includeStats, bool levelUnlock, int playerLevel)
 		{
 			var playerId = player.id;
-			var qs = new List<Syranex.Core.Level>(Syranex.Sdk.DataLayer.DataContext.Instance.Get<Subtopic>(x => x.operation.localisedName == operationname && x.level > 0 && x.tutorial == false).OrderBy(x => x.level).GroupBy(x => x.level).Select(group => group.First()).OrderBy(x => x.level).Select(x => new Syranex.Core.Level() { LevelNumber = x.level, Interactable = true }));
-			var trueQs = new List<Syranex.Core.Level>();
+			var levels = new List<Syranex.Core.Level>(Syranex.Sdk.DataLayer.DataContext.Instance.Get<Subtopic>(x => x.operation.localisedName == operationname && x.level > 0 && x.tutorial == false).OrderBy(x => x.level).GroupBy(x => x.level).Select(group => group.First()).OrderBy(x => x.level).Select(x => new Syranex.Core.Level() { LevelNumber = x.level, Interactable = true }));
+			var listedLevels = new List<Syranex.Core.Level>();
 			bool canAbsolutelyUnlockThisLevel = true;
-			for (int i = 0; i < qs.Count; i++)
+			for (int i = 0; i < levels.Count; i++)
 			{
-				var levelNumber = qs[i].LevelNumber;
+				var levelNumber = levels[i].LevelNumber;
 				var subtopicArray = Syranex.Sdk.DataLayer.DataContext.Instance.Get<Subtopic>(x => x.level == levelNumber && x.operation.localisedName == operationname).OrderBy(x => x.subtopic.stOrder).ToList();
-				List<SubtopicStatistic> subtopicStats = subtopicArray.Select<Subtopic, SubtopicStatistic>(x => new SubtopicStatistic() { LocalisedName = x.subtopic.localisedName, EnglishName = x.subtopic.englishName, PlayerId = playerId, Id = x.id }).ToList<SubtopicStatistic>();
+				List<SubtopicStatistic> subtopicStats = subtopicArray.Select(x => new SubtopicStatistic() { LocalisedName = x.subtopic.localisedName, EnglishName = x.subtopic.englishName, PlayerId = playerId, Id = x.id }).ToList();
 
 				int unlockedSubtopics = 0;
 				double allSubtopicsPercentage = 0;
 				if (includeStats)
 				{
 
-					var subtopicStatss = Syranex.Sdk.DataLayer.DataContext.Instance.Get<SubtopicStatistic>(x => x.PlayerId == playerId).ToArray();
+					var storedStats = Syranex.Sdk.DataLayer.DataContext.Instance.Get<SubtopicStatistic>(x => x.PlayerId == playerId).ToArray();
 
 					//Unless statistic is included, we don't care about extra subtopic stats (playerspecific)
-					if (subtopicStatss != null && subtopicStatss.Length > 0)
+					if (storedStats != null && storedStats.Length > 0)
 					{
 						foreach (var subtopic in subtopicStats)
 						{
 							var topicName = subtopic.EnglishName;
 
-							var firstOrDefault = subtopicStatss.FirstOrDefault(x => x.EnglishName == topicName);
-							if (firstOrDefault != null)
+							var storedStat = storedStats.FirstOrDefault(x => x.EnglishName == topicName);
+							if (storedStat != null)
 							{
-								subtopic.AnswersCount = firstOrDefault.AnswersCount;
-								subtopic.CorrectAnswersPercent = firstOrDefault.CorrectAnswersPercent;
+								subtopic.AnswersCount = storedStat.AnswersCount;
+								subtopic.CorrectAnswersPercent = storedStat.CorrectAnswersPercent;
 							}
 						}
 
@@ -447,7 +446,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
 				// adding, so level n+1 is shown only if playerLevel > n.
 				if (!levelUnlock || canAbsolutelyUnlockThisLevel)
 				{
-					trueQs.Add(new Syranex.Core.Level() { LevelNumber = qs[i].LevelNumber, SubtopicStats = subtopicStats, Stars = stars, Interactable = qs[i].Interactable });
+					listedLevels.Add(new Syranex.Core.Level() { LevelNumber = levels[i].LevelNumber, SubtopicStats = subtopicStats, Stars = stars, Interactable = levels[i].Interactable });
 				}
 
 				// Example: playerLevel 3 lists levels 1, 2 and 3; level 3 sets the flag to false,
@@ -464,7 +463,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
 					}
 				}
 			}
-			return trueQs;
+			return listedLevels;
 		}
 
 		public void MarkAllQuestionsBeforeLevelAsSeen (int level, int questionsSeen, Player player)
@@ -483,42 +482,42 @@ namespace Syranex.Sdk.BusinessLogicLayer
 				var allLesserLevels = Syranex.Sdk.DataLayer.DataContext.Instance.Get<Subtopic>(x => x.level < level && x.tutorial == false).ToList();
 				for (int l = 0; l < allLesserLevels.Count; l++)
 				{
-					var allAllLesserLevels = Syranex.Sdk.DataLayer.DataContext.Instance.Get<QuestionDTO>(x => x.subtopicId == allLesserLevels[l].id).ToList();
-					for (int k = 0; k < allAllLesserLevels.Count; k++)
+					var lesserLevelQuestions = Syranex.Sdk.DataLayer.DataContext.Instance.Get<QuestionDTO>(x => x.subtopicId == allLesserLevels[l].id).ToList();
+					for (int k = 0; k < lesserLevelQuestions.Count; k++)
 					{
-						if(allAllLesserLevels[k].GetPlayerIds == null)
+						if(lesserLevelQuestions[k].GetPlayerIds == null)
 						{
-							allAllLesserLevels[k].GetPlayerIds = new List<string>();
+							lesserLevelQuestions[k].GetPlayerIds = new List<string>();
 						}
-						if (!allAllLesserLevels[k].GetPlayerIds.Contains(player.id))
+						if (!lesserLevelQuestions[k].GetPlayerIds.Contains(player.id))
 						{
-							allAllLesserLevels[k].GetPlayerIds.Add(player.id);
+							lesserLevelQuestions[k].GetPlayerIds.Add(player.id);
 						}
 					}
-					modifiedQuestions.AddRange(allAllLesserLevels);
+					modifiedQuestions.AddRange(lesserLevelQuestions);
 				}
 			}
 			Subtopic currentLevelSubtopic = Syranex.Sdk.DataLayer.DataContext.Instance.Get<Subtopic>(x => x.level == level && x.tutorial == false).FirstOrDefault();
 			// Throws if no non-tutorial subtopic has this level.
 			string currentSubtopicId = currentLevelSubtopic.id;
-			var questionSqs = Syranex.Sdk.DataLayer.DataContext.Instance.Get<QuestionDTO>(x => x.subtopicId == currentSubtopicId).ToList();
+			var currentLevelQuestions = Syranex.Sdk.DataLayer.DataContext.Instance.Get<QuestionDTO>(x => x.subtopicId == currentSubtopicId).ToList();
 			// Marks only the first questionsSeen questions of the current level, in the order
 			// returned.
-			for (int k = 0; k < questionsSeen && k < questionSqs.Count; k++)
+			for (int k = 0; k < questionsSeen && k < currentLevelQuestions.Count; k++)
 			{
-				if(questionSqs[k].GetPlayerIds == null)
+				if(currentLevelQuestions[k].GetPlayerIds == null)
 				{
-					questionSqs[k].GetPlayerIds = new List<string>();
+					currentLevelQuestions[k].GetPlayerIds = new List<string>();
 				}
-				if(!questionSqs[k].GetPlayerIds.Contains(player.id))
+				if(!currentLevelQuestions[k].GetPlayerIds.Contains(player.id))
 				{
 				
-					questionSqs[k].GetPlayerIds.Add(player.id);
-					modifiedQuestions.Add(questionSqs[k]);
+					currentLevelQuestions[k].GetPlayerIds.Add(player.id);
+					modifiedQuestions.Add(currentLevelQuestions[k]);
 				}
 				else
 				{
-					UnityEngine.Debug.Log("MarkAllQuestionsBeforeLevelAsSeen - Player has already seen question: " + questionSqs[k].id);
+					UnityEngine.Debug.Log("MarkAllQuestionsBeforeLevelAsSeen - Player has already seen question: " + currentLevelQuestions[k].id);
 				}
 			}
 
@@ -555,9 +554,9 @@ namespace Syranex.Sdk.BusinessLogicLayer
 				// questions for the player; if every level is answered, the list is empty.
 				for (int i = 1; i <= allLevelsForThisGrade; i++)
 				{
-					var levelQuestion = Syranex.Sdk.DataLayer.DataContext.Instance.Get<Syranex.Core.Entities.Questions.Subtopic>().FirstOrDefault(x => x.level == i && x.tutorial == false && x.operation.englishName == operation);
+					var levelSubtopic = Syranex.Sdk.DataLayer.DataContext.Instance.Get<Syranex.Core.Entities.Questions.Subtopic>().FirstOrDefault(x => x.level == i && x.tutorial == false && x.operation.englishName == operation);
 					int countComp = 0;
-					if (levelQuestion != null && AManager<QuestionManager>.Instance.GetSubtopicUnansweredQuestionCount(levelQuestion, player.id, out countComp) > 0)
+					if (levelSubtopic != null && AManager<QuestionManager>.Instance.GetSubtopicUnansweredQuestionCount(levelSubtopic, player.id, out countComp) > 0)
 					{
 						var returnValue = new Syranex.Core.LevelRange();
 						returnValue.Init(i+1, allLevelsForThisGrade, grade, operation);
@@ -594,46 +593,46 @@ namespace Syranex.Sdk.BusinessLogicLayer
 
 			for (int j = 0; j < summary.Count; j++)
 			{
-				Hashtable hashtable2 = (Hashtable)summary[j];
+				Hashtable gradeEntry = (Hashtable)summary[j];
 
 
-				int g = Int32.Parse(hashtable2["Grade"].ToString());
+				int g = Int32.Parse(gradeEntry["Grade"].ToString());
 				if (g == s.Grade)
 				{
-					s.CorrectPercent = Double.Parse(hashtable2["CorrectAnswersPercent"].ToString());
-					s.QuestionsAnswered = Int32.Parse(hashtable2["AnswersCount"].ToString());
-					s.PlayerId = hashtable2["PlayerId"].ToString();
+					s.CorrectPercent = Double.Parse(gradeEntry["CorrectAnswersPercent"].ToString());
+					s.QuestionsAnswered = Int32.Parse(gradeEntry["AnswersCount"].ToString());
+					s.PlayerId = gradeEntry["PlayerId"].ToString();
 					s.Grade = g;
 				}
 			}
 
 			ArrayList weekly = (ArrayList)hashtable["Weekly"];
 
-			var s_weekly = new List<ASummary>();
+			var weeklySummaries = new List<ASummary>();
 			for (int k = 0; k < weekly.Count; k++)
 			{
-				Hashtable hashtable3 = (Hashtable)weekly[k];
-				int gradeW = Int32.Parse(hashtable3["Grade"].ToString());
+				Hashtable weekEntry = (Hashtable)weekly[k];
+				int gradeW = Int32.Parse(weekEntry["Grade"].ToString());
 
-				ASummary summary2 = new ASummary();
+				ASummary weekSummary = new ASummary();
 				
 				//Observe that for weeklies, correct is set as a percentage (not correct question percentage)
-				summary2.CorrectAnswersPercent = Double.Parse(hashtable3["correct"].ToString());
-				SyranexLog.write(summary2.CorrectAnswersPercent + "Answer percentage for the week !");
+				weekSummary.CorrectAnswersPercent = Double.Parse(weekEntry["correct"].ToString());
+				SyranexLog.write(weekSummary.CorrectAnswersPercent + "Answer percentage for the week !");
 
 				if (grade == gradeW)
 				{
-					summary2 = new ASummary();
-					summary2.AnswersCount = Int32.Parse(hashtable3["AnswersCount"].ToString());
-					summary2.CorrectAnswersPercent = Double.Parse(hashtable3["correct"].ToString());
-					summary2.PlayerId = hashtable3["PlayerId"].ToString();
-					summary2.Grade = gradeW;
+					weekSummary = new ASummary();
+					weekSummary.AnswersCount = Int32.Parse(weekEntry["AnswersCount"].ToString());
+					weekSummary.CorrectAnswersPercent = Double.Parse(weekEntry["correct"].ToString());
+					weekSummary.PlayerId = weekEntry["PlayerId"].ToString();
+					weekSummary.Grade = gradeW;
 					
-					s_weekly.Add(summary2);
+					weeklySummaries.Add(weekSummary);
 
 				}
 			}
-			s.Weekly = s_weekly.ToArray();
+			s.Weekly = weeklySummaries.ToArray();
 
 			return s;
 		}
