@@ -46,11 +46,11 @@ namespace Syranex.Sdk.Interface
 
                 // Decoding happens before the error check, so a failed request with an unparsable
                 // body still ends in the warning branch.
-                ArrayList tempArray = Json.JsonDecode(request.text) as ArrayList;
+                ArrayList gameArray = Json.JsonDecode(request.text) as ArrayList;
 
               
                 // Any error or a body that is not a JSON array logs a warning and raises no event.
-                if (!string.IsNullOrEmpty(request.error) || tempArray == null)
+                if (!string.IsNullOrEmpty(request.error) || gameArray == null)
                 {
                     SyranexLog.write(request.error, SyranexLogType.Warning);
                 }
@@ -58,11 +58,11 @@ namespace Syranex.Sdk.Interface
                 {
                     List<CrossPromotionGame> games = new List<CrossPromotionGame>();
 
-                    for (int i = 0; i < tempArray.Count; i++)
+                    for (int i = 0; i < gameArray.Count; i++)
                     {
                         // Each element is cast to Hashtable and must carry name, id, iconLink and
                         // link, or the loop throws and no event is raised.
-                        Hashtable game = (Hashtable)tempArray[i];
+                        Hashtable game = (Hashtable)gameArray[i];
                         games.Add(
                             new CrossPromotionGame()
                                 {

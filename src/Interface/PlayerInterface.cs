@@ -285,10 +285,10 @@ namespace Syranex.Sdk.Interface
 
         public List<Player> GetUsersPlayers()
         {
-            string _userId = PlayerPrefs.GetString("syranex_userId");
+            string userId = PlayerPrefs.GetString("syranex_userId");
 
             // Lists only the players stored locally for the user id saved in PlayerPrefs.
-            List<Player> players = PlayerManager.Instance.GetPlayers(x => x.UserId == _userId);
+            List<Player> players = PlayerManager.Instance.GetPlayers(x => x.UserId == userId);
 
             return players;
         }
@@ -331,7 +331,7 @@ namespace Syranex.Sdk.Interface
                 // later fails or is superseded.
                 PlayerManager.Instance.SaveCurrentPlayer(player);
 
-                int currentSubThread = 0;
+                int offlineRounds = 0;
                 // Each call takes a new ticket number. A call whose ticket is no longer the latest
                 // does nothing after the wait, so fast repeated subtopic changes download
                 // questions only for the last one chosen.
@@ -341,10 +341,10 @@ namespace Syranex.Sdk.Interface
                 // Waits while the device reports no network, polling every 6 seconds for at most
                 // 10 rounds (about 60 seconds). The loop also ends as soon as a newer call to this
                 // method bumps _setPlayerSubThreadId, so only the latest request keeps waiting.
-                while (currentSubThreadId == _setPlayerSubThreadId && currentSubThread < 10 && Application.internetReachability == NetworkReachability.NotReachable)
+                while (currentSubThreadId == _setPlayerSubThreadId && offlineRounds < 10 && Application.internetReachability == NetworkReachability.NotReachable)
                 {
                     yield return new WaitForSeconds(6);
-                    currentSubThread++;
+                    offlineRounds++;
                 }
 
                 // Checked again after the wait, since the loop can also end after 10 rounds with
@@ -377,7 +377,7 @@ namespace Syranex.Sdk.Interface
                             // uncaught one there would not reach this coroutine's catch or
                             // OnError. The player update below does not wait for the save to
                             // finish.
-                            System.Threading.Thread otherThread = new System.Threading.Thread(() => {
+                            System.Threading.Thread saveQuestionsThread = new System.Threading.Thread(() => {
                                 System.Threading.Thread.CurrentThread.IsBackground = true;
                                 try
                                 {
@@ -388,7 +388,7 @@ namespace Syranex.Sdk.Interface
                                     SyranexLog.write(e);
                                 }
                             });
-                            otherThread.Start();
+                            saveQuestionsThread.Start();
 
                             // The player is pushed to the server only after the question download
                             // succeeded.

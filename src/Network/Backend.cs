@@ -56,7 +56,7 @@ namespace Syranex.Sdk.Network
             return service;
         }
 
-        internal static Result Query1(string url, object requestBody)
+        internal static Result Post(string url, object requestBody)
         {
 
             Result result = new Result();
@@ -88,12 +88,12 @@ namespace Syranex.Sdk.Network
             }
             catch (WebException ex)
             {
-                string reader1 = ex.Response != null
+                string errorBody = ex.Response != null
                     ? new StreamReader(ex.Response.GetResponseStream()).ReadToEnd()
                     : ex.Message;
                 ex.Response?.Close();
                 result.Succeed = false;
-                result.Value = reader1;
+                result.Value = errorBody;
             }
             catch (TimeoutException ex)
             {
