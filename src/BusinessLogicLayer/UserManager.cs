@@ -58,7 +58,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
             if (deeplinkInfo != null)
                 requestBody.Add("deeplink", deeplinkInfo);
 
-            UnityEngine.WWW response = base.ExecuteRequest("user/create", (Hashtable)requestBody, "",true);
+            UnityEngine.WWW response = base.ExecuteRequest("user/create", requestBody, "",true);
 
             return response;
         }
@@ -69,7 +69,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
             requestBody.Add("deviceId", deviceId);
             requestBody.Add("game", game);
 
-            UnityEngine.WWW response = base.ExecuteRequest("google/requestPlusAuth", (Hashtable)requestBody,"",true);
+            UnityEngine.WWW response = base.ExecuteRequest("google/requestPlusAuth", requestBody,"",true);
 
             return response;
         }
@@ -80,7 +80,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
             requestBody.Add("deviceId", deviceId);
             requestBody.Add("language", Constants.GetLanguage(UnityEngine.Application.systemLanguage.ToString()));
 
-            UnityEngine.WWW response = base.ExecuteRequest("google/login", (Hashtable)requestBody,"",true);
+            UnityEngine.WWW response = base.ExecuteRequest("google/login", requestBody,"",true);
 
             return response;
         }

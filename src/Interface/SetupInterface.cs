@@ -217,7 +217,7 @@ namespace Syranex.Sdk.Interface
             }
 
             SyranexLog.write("GetSessionRuleCoroutine called In setupInterface ; userId = " + userId, SyranexLogType.Debug);
-            WWW rawresult = SubscriptionManager.Instance.GetSessionSettings(game, platform, userId, language, ruleId, day); ;
+            WWW rawresult = SubscriptionManager.Instance.GetSessionSettings(game, platform, userId, language, ruleId, day);
             // hold till it's done:
             yield return rawresult;
             SyranexLog.write(rawresult.text, SyranexLogType.Debug);
@@ -270,7 +270,7 @@ namespace Syranex.Sdk.Interface
             }
             //      last save time not needed, just save session rule
 
-            Hashtable response = (Json.JsonDecode(rawresult.text) as Hashtable);
+            Hashtable response = Json.JsonDecode(rawresult.text) as Hashtable;
 
             // The response is cast but never null-checked, and these three lookups use the
             // indexer, so a body that does not decode to an object throws here before anything is

@@ -112,15 +112,11 @@ namespace Syranex.Sdk.Interface
 		}
 		
 		public User GetUser() {
-			User result = UserManager.Instance.GetCurrentUser();
-			
-			return result;
+			return UserManager.Instance.GetCurrentUser();
 		}
 		
 		public bool HasUser() {
-			bool result = UserManager.Instance.HasCurrentUser();
-			
-			return result;
+			return UserManager.Instance.HasCurrentUser();
 		}
 		
 		public void Login(string email,
@@ -314,7 +310,7 @@ namespace Syranex.Sdk.Interface
 					// The callback runs before PlayerPrefs.Save and before the subtopic coroutine
 					// has finished. It receives the number of players parsed, which leaves out
 					// entries that failed above.
-					LoginUserSuccess.Invoke((int)players.Count); //Call number of players
+					LoginUserSuccess.Invoke(players.Count); //Call number of players
 					
 					PlayerPrefs.Save();
 					
@@ -459,15 +455,11 @@ namespace Syranex.Sdk.Interface
 		/// </summary>
 		/// <returns><c>true</c>, if the user has signed up, <c>false</c> otherwise.</returns>
 		public bool HasSignedUp() {
-			bool result = false;
-
 			User user = UserManager.Instance.GetCurrentUser();
 
 			// The status enum is converted to bool, so any non-zero status counts as anonymous.
 			// With the values saved in this class, 0 counts as signed up and 1 as skipped.
-			result = !Convert.ToBoolean(user.anonymous);
-
-			return result;
+			return !Convert.ToBoolean(user.anonymous);
 		}
 		
 		public void AcceptTerms() {
