@@ -493,8 +493,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
     {
 
       Hashtable queryparams = new Hashtable();
-      WWW result = null;
-      result = ExecuteRequest("health", queryparams, null, false);
+      WWW result = ExecuteRequest("health", queryparams, null, false);
       return result;
     }
 
@@ -506,9 +505,8 @@ namespace Syranex.Sdk.BusinessLogicLayer
     {
 
       Hashtable queryparams = new Hashtable();
-      WWW result = null;
       queryparams.Add("deviceId", deviceId);
-      result = ExecuteRequest("user/device-email", queryparams);
+      WWW result = ExecuteRequest("user/device-email", queryparams);
       return result;
     }
   }
