@@ -38,7 +38,11 @@ namespace Syranex.Sdk.BusinessLogicLayer
         /// </summary>
         public Subtopic GetCurrentSubtopic(Player player)
         {
-            List<Subtopic> subtopics = GetOrderedSubtopics();
+            return GetCurrentSubtopic(GetOrderedSubtopics(), player);
+        }
+
+        private static Subtopic GetCurrentSubtopic(List<Subtopic> subtopics, Player player)
+        {
             return subtopics.FirstOrDefault(x => x.id == player.subtopicId) ?? subtopics.FirstOrDefault(x => !x.tutorial);
         }
 
@@ -51,7 +55,7 @@ namespace Syranex.Sdk.BusinessLogicLayer
         {
             List<Subtopic> subtopics = GetOrderedSubtopics();
             List<Subtopic> practice = subtopics.Where(x => !x.tutorial).ToList();
-            Subtopic subtopic = randomTopic && practice.Count > 0 ? practice[Random.Range(0, practice.Count)] : GetCurrentSubtopic(player);
+            Subtopic subtopic = randomTopic && practice.Count > 0 ? practice[Random.Range(0, practice.Count)] : GetCurrentSubtopic(subtopics, player);
             if (subtopic == null)
             {
                 return null;
