@@ -277,7 +277,6 @@ namespace Syranex.Sdk.BusinessLogicLayer
         OnError("Error saving subtopics", subtopicnames);
       }
 
-
       // The saved flag and the stored value of 4 are set only by the newest run, and only after
       // every stage finished.
       if (saveStatus >= 4f && threadNumber == _savingSubtopics)
